@@ -22,7 +22,7 @@ using Alrorix.EventExport.Pacs.Interfaces;
 using Configuration = System.Configuration.Configuration;
 using Alrorix.EventExport.Pacs.SQL;
 using System.IO;
-using ZenlerelLib.PacsCmn.Exceptions;
+using DetriosLib.PacsCmn.Exceptions;
 using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json.Converters;
 
@@ -162,7 +162,7 @@ namespace Alrorix.EventExport.Service
                             WebServicePassword = oldConfigSection.WebServicePassword,
                             WebServicePort = oldConfigSection.WebServicePort,
                             QueryInterval = oldConfigSection.QueryInterval,
-                            PacsConfig = new ZenlerelLib.PacsCmn.Configuration.PacsApiJsonConfig()
+                            PacsConfig = new DetriosLib.PacsCmn.Configuration.PacsApiJsonConfig()
                             {
                                 Server = oldConfigSection.AlrorixPacsConfig.ApiServer,
                                 EventsServer = oldConfigSection.AlrorixPacsConfig.EventsApiServer,

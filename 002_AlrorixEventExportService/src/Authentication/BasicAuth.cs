@@ -28,7 +28,7 @@ namespace Alrorix.EventExport.Service.Authentication
 
          //Update the username/password to use the info from the config manager
          _apiUsername = ConfigManager.Configuration.WebServiceUsername;
-         _decryptedApiPassword = ZenlerelLib.StringCipher.TryToDecrypt(ConfigManager.Configuration.WebServicePassword);
+         _decryptedApiPassword = DetriosLib.StringCipher.TryToDecrypt(ConfigManager.Configuration.WebServicePassword);
 
          bool authorized = false;
 
