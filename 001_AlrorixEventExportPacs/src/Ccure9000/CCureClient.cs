@@ -458,9 +458,9 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                 return;
             }
             AccessControlContext.log.Debug($"Access event received [{accessEvent.BadgeId}] [{accessEvent.Description}] [{accessEvent.DoorGuid}]");
-            // With SendAllAccessEvents on, only granted events are queued. With it off, every
-            // event is queued.
-            if (Configuration.SendAllAccessEvents)
+            // With SendAllAccessEvents on, every event is queued. With it off, only granted
+            // events are queued.
+            if (!Configuration.SendAllAccessEvents)
             {
                 if (!accessEvent.AccessGranted)
                 {
@@ -749,6 +749,7 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                 // Initialize hardware listener
                 AccessControlContext.log.Debug("Initialize hardware event listener");
 
+                HardwareEventFilter = string.IsNullOrEmpty(Configuration.HardwareEventFilter) ? new List<string>() : Configuration.HardwareEventFilter.Split(',').ToList();
                 _hardwareEventListener = new CCureHardwareEventQuery<StatusChangeEvent>(this, HARDWARE_EVENT_FILTER);
                 _hardwareEventListener.AutoReconnectEnabled = Configuration.AutoReconnectEnabled;
                 _hardwareEventListener.ListenerName = $"HardwareEvents:{_hardwareEventListener.ListenerName}";

@@ -156,6 +156,15 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
 		}
 
 		#endregion
+
+		/// <summary>
+		/// string.Contains with a comparison, which .NET Framework lacks
+		/// </summary>
+		public static bool Contains(this string text, string value, StringComparison comparison)
+		{
+			return text.IndexOf(value, comparison) >= 0;
+		}
+
 		private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 	}
 
