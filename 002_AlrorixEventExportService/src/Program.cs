@@ -41,8 +41,9 @@ namespace Alrorix.EventExport.Service
                     var service = new Service();
 
                     // Interactive sessions run the service in the console harness. Only a
-                    // non-interactive process goes through the service control manager.
-                    if (Environment.UserInteractive)
+                    // non-interactive process goes through the service control manager. Mono always
+                    // reports a non-interactive session and has no service control manager.
+                    if (Environment.UserInteractive || Type.GetType("Mono.Runtime") != null)
                     {
                         ConsoleHarness.Run(args, service);
                     }

@@ -1,0 +1,55 @@
+using System;
+using System.Collections;
+using System.Configuration.Install;
+using System.Reflection;
+using System.ServiceProcess;
+using ServiceRegistry;
+
+namespace Alrorix.EventExport.Service.Framework
+{
+   /// <summary>
+   /// Registers and removes the service described by its WindowsServiceAttribute.
+   /// </summary>
+   public static class WindowsServiceInstaller
+   {
+      public static void RuntimeInstall<T>() where T : IWindowsService
+      {
+         using (TransactedInstaller installer = CreateInstaller(typeof(T)))
+         {
+            installer.Install(new Hashtable());
+         }
+      }
+
+      public static void RuntimeUnInstall<T>() where T : IWindowsService
+      {
+         using (TransactedInstaller installer = CreateInstaller(typeof(T)))
+         {
+            installer.Uninstall(null);
+         }
+      }
+
+      public static WindowsServiceAttribute GetAttribute(Type serviceType)
+      {
+         return serviceType.GetCustomAttribute<WindowsServiceAttribute>()
+            ?? throw new InvalidOperationException($"{serviceType.Name} has no WindowsService attribute");
+      }
+
+      private static TransactedInstaller CreateInstaller(Type serviceType)
+      {
+         WindowsServiceAttribute attribute = GetAttribute(serviceType);
+
+         // Mono has no service control manager, so there the stand-in records the registration.
+         ServiceInstaller serviceInstaller = Type.GetType("Mono.Runtime") == null ? new ServiceInstaller() : new RecordingServiceInstaller();
+         serviceInstaller.ServiceName = attribute.Name;
+         serviceInstaller.DisplayName = attribute.DisplayName;
+         serviceInstaller.Description = attribute.Description;
+         serviceInstaller.StartType = attribute.StartMode;
+
+         var installer = new TransactedInstaller();
+         installer.Installers.Add(new ServiceProcessInstaller { Account = ServiceAccount.LocalSystem });
+         installer.Installers.Add(serviceInstaller);
+         installer.Context = new InstallContext(null, new[] { "/assemblypath=" + serviceType.Assembly.Location });
+         return installer;
+      }
+   }
+}
