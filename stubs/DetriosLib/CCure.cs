@@ -44,6 +44,13 @@ namespace DetriosLib.CCure
         Out
     }
 
+    public enum CommunicationStatus
+    {
+        Unknown,
+        Online,
+        Offline
+    }
+
     public class Notification
     {
         public List<CCureObject> MessageObjects { get; set; } = new();
@@ -78,7 +85,7 @@ namespace DetriosLib.CCure
     {
         public string DeviceUId { get; set; }
         public string DeviceId { get; set; }
-        public string CommunicationStatus { get; set; }
+        public CommunicationStatus CommunicationStatus { get; set; }
     }
 
     /// <summary>

@@ -2,7 +2,8 @@
 // controllers and is not rebuilt here. It keeps in memory the objects and events that it is given
 // (from a JSON file, and by POST while it runs), checks the login, answers object and historic
 // queries and hands new events to subscriptions. It grants and checks no licence.
-// Start: mono PacsServer.exe <service settings file> [data file]; see the README.
+// Start: mono PacsServer.exe <service settings file> [data file]; see the README. Each event
+// names its class in "EventClass": AccessEvent, StatusChangeEvent or OaHardwareEvent.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -139,7 +140,7 @@ namespace PacsServer
                     DateTime from = DateTime.Parse(request.QueryString["from"]).ToUniversalTime();
                     DateTime to = DateTime.Parse(request.QueryString["to"]).ToUniversalTime();
                     string type = request.QueryString["type"];
-                    return _events.Where(e => (type == null || (string)e["type"] == type) && (DateTime)e["UtcTime"] >= from && (DateTime)e["UtcTime"] <= to);
+                    return _events.Where(e => (type == null || (string)e["EventClass"] == type) && (DateTime)e["UtcTime"] >= from && (DateTime)e["UtcTime"] <= to);
                 case "POST subscriptions":
                     int id = _subscriptions.Count + 1;
                     body["Cursor"] = _sequence;
@@ -153,7 +154,7 @@ namespace PacsServer
                     }
                     int cursor = (int)subscription["Cursor"];
                     subscription["Cursor"] = _sequence;
-                    return _events.Where(e => (int)e["Sequence"] > cursor && (string)e["type"] == (string)subscription["Type"] && Matches(e, (string)subscription["Filter"]));
+                    return _events.Where(e => (int)e["Sequence"] > cursor && (string)e["EventClass"] == (string)subscription["Type"] && Matches(e, (string)subscription["Filter"]));
             }
             status = 404;
             return new { Error = "Unknown request" };

@@ -21,11 +21,10 @@ namespace Alrorix.EventExport.Service
                 foreach (var prop in record.GetType().GetProperties())
                 {
                     // The match is a substring test, so a property Id is also bound when the SQL
-                    // only contains "@IdCard". Null properties stay unbound here, unlike in
-                    // Update.
-                    if (cmd.CommandText.Contains("@" + prop.Name) && prop.GetValue(record) != null)
+                    // only contains "@IdCard". Null properties are bound as DBNull, as in Update.
+                    if (cmd.CommandText.Contains("@" + prop.Name))
                     {
-                        cmd.Parameters.AddWithValue("@" + prop.Name, prop.GetValue(record));
+                        cmd.Parameters.AddWithValue("@" + prop.Name, prop.GetValue(record) ?? DBNull.Value);
                     }
                 }
 
