@@ -33,8 +33,7 @@ namespace ServiceRegistry
             {
                 ["DisplayName"] = DisplayName,
                 ["Description"] = Description,
-                ["StartType"] = StartType.ToString(),
-                ["AssemblyPath"] = Context?.Parameters["assemblypath"]
+                ["StartType"] = StartType.ToString()
             };
             File.WriteAllText(RegistryPath, JsonConvert.SerializeObject(services, Formatting.Indented));
         }

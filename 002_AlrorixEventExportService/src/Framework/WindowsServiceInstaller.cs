@@ -14,7 +14,7 @@ namespace Alrorix.EventExport.Service.Framework
    {
       public static void RuntimeInstall<T>() where T : IWindowsService
       {
-         using (TransactedInstaller installer = CreateInstaller(typeof(T)))
+         using (Installer installer = CreateInstaller(typeof(T)))
          {
             installer.Install(new Hashtable());
          }
@@ -22,7 +22,7 @@ namespace Alrorix.EventExport.Service.Framework
 
       public static void RuntimeUnInstall<T>() where T : IWindowsService
       {
-         using (TransactedInstaller installer = CreateInstaller(typeof(T)))
+         using (Installer installer = CreateInstaller(typeof(T)))
          {
             installer.Uninstall(null);
          }
@@ -34,12 +34,14 @@ namespace Alrorix.EventExport.Service.Framework
             ?? throw new InvalidOperationException($"{serviceType.Name} has no WindowsService attribute");
       }
 
-      private static TransactedInstaller CreateInstaller(Type serviceType)
+      private static Installer CreateInstaller(Type serviceType)
       {
          WindowsServiceAttribute attribute = GetAttribute(serviceType);
 
-         // Mono has no service control manager, so there the stand-in records the registration.
-         ServiceInstaller serviceInstaller = Type.GetType("Mono.Runtime") == null ? new ServiceInstaller() : new RecordingServiceInstaller();
+         // Mono has no service control manager, and its installers do not run the installers they
+         // hold, so there the stand-in is run itself and records the registration.
+         bool mono = Type.GetType("Mono.Runtime") != null;
+         ServiceInstaller serviceInstaller = mono ? new RecordingServiceInstaller() : new ServiceInstaller();
          serviceInstaller.ServiceName = attribute.Name;
          serviceInstaller.DisplayName = attribute.DisplayName;
          serviceInstaller.Description = attribute.Description;
@@ -49,7 +51,7 @@ namespace Alrorix.EventExport.Service.Framework
          installer.Installers.Add(new ServiceProcessInstaller { Account = ServiceAccount.LocalSystem });
          installer.Installers.Add(serviceInstaller);
          installer.Context = new InstallContext(null, new[] { "/assemblypath=" + serviceType.Assembly.Location });
-         return installer;
+         return mono ? serviceInstaller : installer;
       }
    }
 }
