@@ -1,0 +1,152 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+using Alrorix.EventExport.ConfigEditor;
+using Alrorix.EventExport.Pacs;
+using Alrorix.EventExport.Pacs.Config;
+using Alrorix.EventExport.Pacs.Interfaces;
+using Alrorix.EventExport.Pacs.Models;
+using Alrorix.EventExport.Pacs.SQL;
+using Alrorix.EventExport.Service;
+using Alrorix.EventExport.Service.Workers;
+using DetriosLib.PacsCmn.Configuration;
+using Xunit;
+
+namespace AlrorixEventExport.Tests
+{
+    /// <summary>
+    /// The service as the program starts it, against the stand-in server of ProgramFixture.
+    /// </summary>
+    [Collection("Program")]
+    public class ServiceTests
+    {
+        private const string Api = "http://localhost:18090/api/";
+
+        [Fact]
+        public void GrantedSwipeIsServedOnceByApiAccessEventsWithTheCardholderId()
+        {
+            Inject("{\"EventClass\":\"AccessEvent\",\"PersonnelGuid\":\"7d1f0c2a-0000-4000-8000-000000000001\",\"DoorGuid\":\"7d1f0c2a-0000-4000-8000-0000000000d1\",\"BadgeId\":\"4711\",\"AccessGranted\":true}");
+
+            Assert.True(ProgramFixture.WaitFor(() => Get("accessevents", "api:secret").Contains("E-1001")));
+            Assert.Equal("404", Get("accessevents", "api:secret"));
+        }
+
+        [Fact]
+        public void DoorAlarmIsStoredAsHardwareEventAndShownInStatus()
+        {
+            Inject("{\"EventClass\":\"StatusChangeEvent\",\"DeviceUId\":\"7d1f0c2a-0000-4000-8000-0000000000d1\",\"DeviceId\":\"1\",\"EventText\":\"Door Forced Open\"}");
+
+            Assert.True(ProgramFixture.WaitFor(() => SqliteClient.Get<AlrorixHardwareEvent>("Select * from HardwareEvent").Any(e => e.EventText == "Door Forced Open")));
+            string status = Get("status", "api:secret");
+            Assert.Contains("\"Status\": \"Online\"", status);
+            Assert.DoesNotContain("\"LastHardwareEventTime\": null", status);
+        }
+
+        [Fact]
+        public void ApiServesReadersVersionAndPacsConfig()
+        {
+            Assert.Contains("Main entrance", Get("reader", "api:secret"));
+            Assert.Contains($"\"Major\": {typeof(Service).Assembly.GetName().Version.Major}", Get("version", "api:secret"));
+            string config = "{\"CardholderIdField\":\"EmployeeId\",\"EventsIncluded\":[\"Door Forced Open\"]}";
+            using (var http = Client("api:secret"))
+            {
+                Assert.True(http.PostAsync(Api + "pacsconfig", new StringContent(config, Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
+            }
+            Assert.Contains("Door Forced Open", Get("pacsconfig", "api:secret"));
+            Assert.Equal("Door Forced Open", ConfigManager.Configuration.HardwareEventFilter);
+        }
+
+        [Theory]
+        [InlineData(null)]
+        [InlineData("api:wrong")]
+        public void ApiRefusesMissingOrWrongCredentials(string credentials)
+        {
+            Assert.Equal("401", Get("status", credentials));
+        }
+
+        [Fact]
+        public void CacheWorkerFillsCardholderTableFromOpenAccess()
+        {
+            ProgramFixture.Post(ProgramFixture.ClientServer, "objects/Lnl_Cardholder", $"{{\"ID\":2,\"LastChanged\":\"{DateTime.Now:o}\",\"EmployeeId\":\"E-2002\"}}");
+            ServiceConfiguration settings = ProgramFixture.Settings(PacsType.OpenAccess, ProgramFixture.ClientServer);
+            settings.CacheCardholders = true;
+            IPacsClient running = Service.PacsClient;
+            Service.PacsClient = PacsFactory.GetClient(settings.PacsConfig);
+            Service.PacsClient.Configuration = settings;
+            Service.PacsClient.ValidateConnection();
+            ConfigManager.Configuration.CacheCardholders = true;
+            var worker = new CacheWorker();
+            try
+            {
+                worker.StartWoker();
+                Assert.True(ProgramFixture.WaitFor(() => SqliteClient.Get<AlrorixCardholder>("Select * from Cardholder").Any(c => c.AlrorixCardholderId == "E-2002" && c.InternalCardholderId == "2")));
+            }
+            finally
+            {
+                worker.StopWorker();
+                ConfigManager.Configuration.CacheCardholders = false;
+                Service.PacsClient = running;
+            }
+        }
+
+        [Fact]
+        public void InstallRegistersAndOpensTheEditorWhoseSaveWritesTheSettingsThenUninstallRemoves()
+        {
+            string settingsFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceConfiguration.json");
+            File.SetLastWriteTimeUtc(settingsFile, new DateTime(2000, 1, 1));
+            MethodInfo main = typeof(Service).Assembly.GetType("Alrorix.EventExport.Service.Program").GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic);
+            EventHandler save = (sender, e) =>
+            {
+                foreach (ConfigForm form in Application.OpenForms.OfType<ConfigForm>().ToList())
+                {
+                    form.Controls[0].Controls.OfType<Button>().Single().PerformClick();
+                }
+            };
+            Application.Idle += save;
+            try
+            {
+                main.Invoke(null, new object[] { new[] { "-install" } });
+            }
+            finally
+            {
+                Application.Idle -= save;
+            }
+
+            string registry = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ServiceRegistry.json");
+            Assert.Contains("\"DisplayName\": \"Alrorix PACS Exporter\"", File.ReadAllText(registry));
+            Assert.True(File.GetLastWriteTimeUtc(settingsFile).Year > 2000);
+            main.Invoke(null, new object[] { new[] { "-uninstall" } });
+            Assert.DoesNotContain("Alrorix PACS Exporter", File.ReadAllText(registry));
+        }
+
+        private static void Inject(string json) => ProgramFixture.Post(ProgramFixture.ServiceServer, "events", json);
+
+        private static HttpClient Client(string credentials)
+        {
+            var http = new HttpClient();
+            if (credentials != null)
+            {
+                http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(credentials)));
+            }
+            return http;
+        }
+
+        /// <summary>
+        /// The body of a successful reply, else its status code.
+        /// </summary>
+        private static string Get(string path, string credentials)
+        {
+            using (var http = Client(credentials))
+            {
+                HttpResponseMessage reply = http.GetAsync(Api + path).Result;
+                return reply.IsSuccessStatusCode ? reply.Content.ReadAsStringAsync().Result : ((int)reply.StatusCode).ToString();
+            }
+        }
+    }
+}
