@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Concurrent;
-using System.Threading;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Alrorix.EventExport.Pacs;
 using Alrorix.EventExport.Pacs.Ccure9000;
 using Alrorix.EventExport.Pacs.Config;
@@ -56,7 +56,7 @@ namespace AlrorixEventExport.Tests
             Assert.IsType<CCureClient>(PacsFactory.GetClient(new PacsApiJsonConfig { PacsType = PacsType.CCure9000 }));
         }
 
-        private const string Person = "\"PersonnelGuid\":\"7d1f0c2a-0000-4000-8000-000000000001\",\"DoorGuid\":\"7d1f0c2a-0000-4000-8000-0000000000d1\",\"BadgeId\":\"4711\"";
+        internal const string Person = "\"PersonnelGuid\":\"7d1f0c2a-0000-4000-8000-000000000001\",\"DoorGuid\":\"7d1f0c2a-0000-4000-8000-0000000000d1\",\"BadgeId\":\"4711\"";
         private const string Badge = "\"access_granted_entry_made\":true,\"event_type\":0,\"badge_key\":1,\"badge_id\":4711,\"controller_id\":1,\"device_id\":1";
 
         [Theory]

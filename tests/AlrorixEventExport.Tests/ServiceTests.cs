@@ -31,7 +31,7 @@ namespace AlrorixEventExport.Tests
         [Fact]
         public void GrantedSwipeIsServedOnceByApiAccessEventsWithTheCardholderId()
         {
-            Inject("{\"EventClass\":\"AccessEvent\",\"PersonnelGuid\":\"7d1f0c2a-0000-4000-8000-000000000001\",\"DoorGuid\":\"7d1f0c2a-0000-4000-8000-0000000000d1\",\"BadgeId\":\"4711\",\"AccessGranted\":true}");
+            Inject("{\"EventClass\":\"AccessEvent\",\"AccessGranted\":true," + PacsTests.Person + "}");
 
             Assert.True(ProgramFixture.WaitFor(() => Get("accessevents", "api:secret").Contains("E-1001")));
             Assert.Equal("404", Get("accessevents", "api:secret"));

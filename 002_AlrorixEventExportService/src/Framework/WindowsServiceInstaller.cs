@@ -46,12 +46,16 @@ namespace Alrorix.EventExport.Service.Framework
          serviceInstaller.DisplayName = attribute.DisplayName;
          serviceInstaller.Description = attribute.Description;
          serviceInstaller.StartType = attribute.StartMode;
+         if (mono)
+         {
+            return serviceInstaller;
+         }
 
          var installer = new TransactedInstaller();
          installer.Installers.Add(new ServiceProcessInstaller { Account = ServiceAccount.LocalSystem });
          installer.Installers.Add(serviceInstaller);
          installer.Context = new InstallContext(null, new[] { "/assemblypath=" + serviceType.Assembly.Location });
-         return mono ? serviceInstaller : installer;
+         return installer;
       }
    }
 }
