@@ -135,12 +135,12 @@ namespace PacsServer
                 case "GET objects":
                     var objects = _objects.TryGetValue(path[1], out var list) ? list : new List<JObject>();
                     int size = int.Parse(request.QueryString["size"] ?? "0");
-                    return size > 0 ? objects.Skip(size * int.Parse(request.QueryString["page"])).Take(size) : objects;
+                    return (size > 0 ? objects.Skip(size * int.Parse(request.QueryString["page"])).Take(size) : objects).ToList();
                 case "GET history":
                     DateTime from = DateTime.Parse(request.QueryString["from"]).ToUniversalTime();
                     DateTime to = DateTime.Parse(request.QueryString["to"]).ToUniversalTime();
                     string type = request.QueryString["type"];
-                    return _events.Where(e => (type == null || (string)e["EventClass"] == type) && (DateTime)e["UtcTime"] >= from && (DateTime)e["UtcTime"] <= to);
+                    return _events.Where(e => (type == null || (string)e["EventClass"] == type) && (DateTime)e["UtcTime"] >= from && (DateTime)e["UtcTime"] <= to).ToList();
                 case "POST subscriptions":
                     int id = _subscriptions.Count + 1;
                     body["Cursor"] = _sequence;
@@ -154,7 +154,7 @@ namespace PacsServer
                     }
                     int cursor = (int)subscription["Cursor"];
                     subscription["Cursor"] = _sequence;
-                    return _events.Where(e => (int)e["Sequence"] > cursor && (string)e["EventClass"] == (string)subscription["Type"] && Matches(e, (string)subscription["Filter"]));
+                    return _events.Where(e => (int)e["Sequence"] > cursor && (string)e["EventClass"] == (string)subscription["Type"] && Matches(e, (string)subscription["Filter"])).ToList();
             }
             status = 404;
             return new { Error = "Unknown request" };
@@ -171,12 +171,13 @@ namespace PacsServer
         }
 
         /// <summary>
-        /// Numbers the event, gives it an id and a time when it has none, and attaches the badge
-        /// that it names.
+        /// Numbers the event, gives it an id and a time when it has none, attaches the badge
+        /// that it names, and journals a state change as ObjectChangedState.
         /// </summary>
         private JObject AddEvent(JObject item)
         {
             item["Sequence"] = ++_sequence;
+            if ((string)item["EventClass"] == "StatusChangeEvent") item["Description"] ??= "ObjectChangedState";
             item["GUID"] ??= Guid.NewGuid().ToString();
             item["serial_number"] ??= _sequence;
             item["UtcTime"] ??= DateTime.UtcNow;
