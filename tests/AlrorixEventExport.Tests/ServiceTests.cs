@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -15,7 +16,10 @@ using Alrorix.EventExport.Pacs.Models;
 using Alrorix.EventExport.Pacs.SQL;
 using Alrorix.EventExport.Service;
 using Alrorix.EventExport.Service.Workers;
+using Dapper;
 using DetriosLib.PacsCmn.Configuration;
+using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace AlrorixEventExport.Tests
@@ -123,6 +127,42 @@ namespace AlrorixEventExport.Tests
             Assert.True(File.GetLastWriteTimeUtc(settingsFile).Year > 2000);
             main.Invoke(null, new object[] { new[] { "-uninstall" } });
             Assert.DoesNotContain("Alrorix PACS Exporter", File.ReadAllText(registry));
+        }
+
+        [Fact]
+        public void FirstStartMigratesTheOldAppConfigSectionToTheSettingsFileAndDatabase()
+        {
+            // The program exits after migrating, so it runs as a process on a copy of its folder.
+            string bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            string folder = Path.Combine(Path.GetTempPath(), "AlrorixMigration" + Guid.NewGuid().ToString("N"));
+            foreach (string file in Directory.GetFiles(bin, "*", SearchOption.AllDirectories).Where(f => !f.EndsWith(".json") && !f.EndsWith(".db")))
+            {
+                string target = folder + file.Substring(bin.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            string exe = Path.Combine(folder, "AlrorixEventExportService.exe");
+            File.WriteAllText(exe + ".config", File.ReadAllText(exe + ".config")
+                .Replace("<configSections>", "<configSections><section name=\"UserConfig\" type=\"Alrorix.EventExport.Service.UserConfig, AlrorixEventExportService\" />")
+                .Replace("</configSections>", "</configSections><UserConfig WebServiceUsername=\"old-user\" WebServicePassword=\"old-pass\" WebServicePort=\"8190\" QueryInterval=\"7\">" +
+                    "<AlrorixPacsConfig ApiServer=\"http://localhost:8191/\" PacsType=\"OpenAccess\" CardholderIdField=\"EmployeeId\" SendAllAccessEvents=\"true\" CacheCardholders=\"true\" /></UserConfig>"));
+
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            var start = new ProcessStartInfo(mono ? "mono" : exe, mono ? exe : "") { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (Process program = Process.Start(start))
+            {
+                program.BeginOutputReadLine();
+                Assert.True(program.WaitForExit(60000));
+            }
+
+            var settings = JsonConvert.DeserializeObject<ServiceConfiguration>(File.ReadAllText(Path.Combine(folder, "ServiceConfiguration.json")));
+            Assert.Equal(("old-user", "old-pass", 8190, 7), (settings.WebServiceUsername, settings.WebServicePassword, settings.WebServicePort, settings.QueryInterval));
+            Assert.Equal(("http://localhost:8191/", PacsType.OpenAccess, "EmployeeId", true, true), (settings.PacsConfig.Server, settings.PacsConfig.PacsType, settings.CardholderIdField, settings.SendAllAccessEvents, settings.CacheCardholders));
+            using (var database = new SqliteConnection("Data Source=" + Path.Combine(folder, "AlrorixEventExport.db")))
+            {
+                Assert.Contains("\"CardholderIdField\":\"EmployeeId\"", database.QuerySingle<string>("select config from AlrorixConfig where type = 'pacsConfig'"));
+            }
+            Directory.Delete(folder, true);
         }
 
         private static void Inject(string json) => ProgramFixture.Post(ProgramFixture.ServiceServer, "events", json);
