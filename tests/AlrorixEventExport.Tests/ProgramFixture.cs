@@ -26,6 +26,8 @@ namespace AlrorixEventExport.Tests
 
         public ProgramFixture()
         {
+            // A database left by an earlier run holds its readers as sent already.
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlrorixEventExport.db"));
             ConfigManager.Configuration = Settings(PacsType.CCure9000, ServiceServer);
             ConfigManager.Save();
             new Service().InitializeService().Wait();
