@@ -78,21 +78,22 @@ namespace PacsServer
                 return;
             }
             int status = 200;
-            object reply;
+            string reply;
             try
             {
                 string body = new StreamReader(context.Request.InputStream).ReadToEnd();
                 lock (_events)
                 {
-                    reply = Handle(context.Request, body.Length > 0 ? JToken.Parse(body) : null, ref status);
+                    // Serialised under the lock, as the replies enumerate the events lazily.
+                    reply = JsonConvert.SerializeObject(Handle(context.Request, body.Length > 0 ? JToken.Parse(body) : null, ref status));
                 }
             }
             catch (Exception e)
             {
                 status = 500;
-                reply = new { Error = e.Message };
+                reply = JsonConvert.SerializeObject(new { Error = e.Message });
             }
-            byte[] bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(reply));
+            byte[] bytes = Encoding.UTF8.GetBytes(reply);
             context.Response.StatusCode = status;
             context.Response.ContentType = "application/json";
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -135,12 +136,12 @@ namespace PacsServer
                 case "GET objects":
                     var objects = _objects.TryGetValue(path[1], out var list) ? list : new List<JObject>();
                     int size = int.Parse(request.QueryString["size"] ?? "0");
-                    return (size > 0 ? objects.Skip(size * int.Parse(request.QueryString["page"])).Take(size) : objects).ToList();
+                    return size > 0 ? objects.Skip(size * int.Parse(request.QueryString["page"])).Take(size) : objects;
                 case "GET history":
                     DateTime from = DateTime.Parse(request.QueryString["from"]).ToUniversalTime();
                     DateTime to = DateTime.Parse(request.QueryString["to"]).ToUniversalTime();
                     string type = request.QueryString["type"];
-                    return _events.Where(e => (type == null || (string)e["EventClass"] == type) && (DateTime)e["UtcTime"] >= from && (DateTime)e["UtcTime"] <= to).ToList();
+                    return _events.Where(e => (type == null || (string)e["EventClass"] == type) && (DateTime)e["UtcTime"] >= from && (DateTime)e["UtcTime"] <= to);
                 case "POST subscriptions":
                     int id = _subscriptions.Count + 1;
                     body["Cursor"] = _sequence;
@@ -154,7 +155,7 @@ namespace PacsServer
                     }
                     int cursor = (int)subscription["Cursor"];
                     subscription["Cursor"] = _sequence;
-                    return _events.Where(e => (int)e["Sequence"] > cursor && (string)e["EventClass"] == (string)subscription["Type"] && Matches(e, (string)subscription["Filter"])).ToList();
+                    return _events.Where(e => (int)e["Sequence"] > cursor && (string)e["EventClass"] == (string)subscription["Type"] && Matches(e, (string)subscription["Filter"]));
             }
             status = 404;
             return new { Error = "Unknown request" };
