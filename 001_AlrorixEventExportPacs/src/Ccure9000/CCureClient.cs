@@ -913,11 +913,13 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
         /// </summary>
         private async Task Reconnect()
         {
+            bool lockTaken = false;
             try
             {
                 // One reconnect at a time. A caller that waits 2 minutes without getting the lock
                 // skips the reconnect.
-                if (_processingLock.Wait(TimeSpan.FromMinutes(2)))
+                lockTaken = _processingLock.Wait(TimeSpan.FromMinutes(2));
+                if (lockTaken)
                 {
                     AccessControlContext.log.Warn("Stop listeners");
                     try
@@ -974,9 +976,8 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
             }
             finally
             {
-                // Releases whenever the count is zero, including when this call did not acquire
-                // the lock.
-                if (_processingLock.CurrentCount == 0)
+                // Only a call that acquired the lock releases it.
+                if (lockTaken)
                 {
                     AccessControlContext.log.Debug("Releasing lock.");
                     _processingLock.Release();
