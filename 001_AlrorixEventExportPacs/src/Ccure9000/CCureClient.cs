@@ -41,6 +41,7 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
         private const string HARDWARE_EVENT_FILTER = "";
         private SemaphoreSlim _processingLock = new SemaphoreSlim(1,1);
         private ConcurrentQueue<AccessEvent> _accessEventQueue = new ConcurrentQueue<AccessEvent>();
+        private CancellationTokenSource _accessEventQueueCancel;
         /// <summary>
         /// Maps personnel GUID to cardholder id. TryAdd keeps the first value stored for a GUID, so
         /// later lookups never overwrite it. It may hold a null value when a server lookup finds
@@ -414,9 +415,12 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                 }
                 _accessEventListener.StartListen();
                 
-                // Each call starts another endless drain loop on the same queue. Repeated starts,
-                // for example from Reconnect, add consumers that run side by side.
-                _ = Task.Run(() => ProcessAccessEventQueue());
+                // One drain loop per listener start. A previous loop is cancelled first, and
+                // StopAccessEventListener cancels the current one.
+                _accessEventQueueCancel?.Cancel();
+                _accessEventQueueCancel = new CancellationTokenSource();
+                CancellationToken token = _accessEventQueueCancel.Token;
+                _ = Task.Run(() => ProcessAccessEventQueue(token));
                 // A fixed name is returned whether or not the connection came up.
                 return "CCure";
             }
@@ -483,12 +487,12 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
         }
 
         /// <summary>
-        /// Runs forever. It takes a snapshot of the queue, processes it in parallel, and polls
-        /// every 100 ms when idle.
+        /// Runs until the token is cancelled. It takes a snapshot of the queue, processes it in
+        /// parallel, and polls every 100 ms when idle.
         /// </summary>
-        private async Task ProcessAccessEventQueue()
+        private async Task ProcessAccessEventQueue(CancellationToken token)
         {
-            while (true)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
@@ -702,6 +706,7 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
             try
             {
                 IsAccessEventListenerOnline = false;
+                _accessEventQueueCancel?.Cancel();
 
                 // StopListen and Dispose run only when the status is exactly "Connected". In any
                 // other state the reference is only cleared.
@@ -956,7 +961,6 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                     AccessControlContext.log.Warn("Start listeners");
                     try
                     {
-                        // Starting again adds another drain loop on the same queue.
                         StartAccessEventListener();
                     }
                     catch (Exception ex)

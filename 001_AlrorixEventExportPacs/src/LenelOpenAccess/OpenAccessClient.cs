@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using DetriosLib;
 using DetriosLib.LnlOpenAccess;
@@ -47,6 +48,7 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
         public bool IsAccessEventListenerOnline { get; set; }
         public bool IsHardwareEventListenerOnline { get; set; }
         private ConcurrentBag<OaHardwareEvent> _accessEvents = new ConcurrentBag<OaHardwareEvent>();
+        private CancellationTokenSource _accessEventsCancel;
         public DateTime LastAccessEventTime { get; set; } = DateTime.Now;
 
 
@@ -174,9 +176,12 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
                 AccessControlContext.log.Info("Starting access event listener");
                 this._accessEventListener.StartListening();
 
-                // One consumer loop is started per call. The loop never exits, so each restart of
-                // the listener adds another loop that drains the same bag.
-                Task.Run(() => this.ProcessAccessEvents());
+                // One consumer loop per listener start. A previous loop is cancelled first, and
+                // StopAccessEventListener cancels the current one.
+                this._accessEventsCancel?.Cancel();
+                this._accessEventsCancel = new CancellationTokenSource();
+                CancellationToken token = this._accessEventsCancel.Token;
+                Task.Run(() => this.ProcessAccessEvents(token));
 
                 // The subscription ID assigned when listening starts is written back to the
                 // configuration so a later start can resume it. The same value is returned to the
@@ -417,6 +422,7 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
             try
             {
                 this.IsAccessEventListenerOnline = false;
+                this._accessEventsCancel?.Cancel();
                 // Stop and Dispose are called only while the status is "Connected". The reference
                 // is cleared in every case, so a listener in any other state is dropped without
                 // being disposed.
@@ -450,9 +456,9 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
             }
         }   
 
-        private async Task ProcessAccessEvents()
+        private async Task ProcessAccessEvents(CancellationToken token)
         {
-            while (true)
+            while (!token.IsCancellationRequested)
             {
                 try
                 {
