@@ -85,6 +85,24 @@ namespace AlrorixEventExport.Tests
             }
         }
 
+        [Fact]
+        public void CCureAccessListenerStoppedBeforeItConnectedRaisesEachSwipeOnceAfterARestart()
+        {
+            var received = new ConcurrentQueue<AlrorixAccessEvent>();
+            using (IPacsClient client = Connect(PacsType.CCure9000, "EmployeeId", null))
+            {
+                client.AccessEventReceived += (sender, e) => e.Locations.ForEach(received.Enqueue);
+                client.StartAccessEventListener();
+                client.StopAccessEventListener();
+                client.StartAccessEventListener();
+                Inject("{\"EventClass\":\"AccessEvent\",\"AccessGranted\":true," + Person + "}");
+
+                Assert.True(ProgramFixture.WaitFor(() => received.Count > 0));
+                Thread.Sleep(1000);
+                Assert.Single(received);
+            }
+        }
+
         [Theory]
         [InlineData(PacsType.CCure9000, "*Forced*,Door open*")]
         [InlineData(PacsType.OpenAccess, "door forced*,*OPEN TOO LONG")]

@@ -708,9 +708,9 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                 IsAccessEventListenerOnline = false;
                 _accessEventQueueCancel?.Cancel();
 
-                // StopListen and Dispose run only when the status is exactly "Connected". In any
-                // other state the reference is only cleared.
-                if (_accessEventListener != null && _accessEventListener.ConnectionStatus == "Connected")
+                // The listener is stopped and disposed in any state, so one that is still
+                // reconnecting does not go on delivering events after the reference is cleared.
+                if (_accessEventListener != null)
                 {
                     AccessControlContext.log.Error($"Stopping access event listener [{_accessEventListener.ListenerName}]");
                     _accessEventListener?.StopListen();
@@ -874,7 +874,7 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
             {
                 IsHardwareEventListenerOnline = false;
 
-                if (_hardwareEventListener != null && _hardwareEventListener.ConnectionStatus == "Connected")
+                if (_hardwareEventListener != null)
                 {
                     AccessControlContext.log.Error($"Stop hardware event listener [{_hardwareEventListener.ListenerName}]");
                     _hardwareEventListener?.StopListen();

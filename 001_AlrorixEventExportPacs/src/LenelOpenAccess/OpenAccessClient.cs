@@ -423,10 +423,9 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
             {
                 this.IsAccessEventListenerOnline = false;
                 this._accessEventsCancel?.Cancel();
-                // Stop and Dispose are called only while the status is "Connected". The reference
-                // is cleared in every case, so a listener in any other state is dropped without
-                // being disposed.
-                if (this._accessEventListener != null && this._accessEventListener.ConnectionStatus == "Connected")
+                // Stop and Dispose are called in any state before the reference is cleared, so a
+                // listener that is still reconnecting is not left running.
+                if (this._accessEventListener != null)
                 {
                     AccessControlContext.log.Error($"Stop access event listener [{this._accessEventListener.ListenerName}]");
                     this._accessEventListener?.StopListening();
@@ -822,9 +821,9 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
             try
             {
                 this.IsHardwareEventListenerOnline = false;
-                // The same rule as the access listener applies: only a connected listener is
-                // stopped and disposed before the reference is cleared.
-                if (this._hardwareEventListener != null && this._hardwareEventListener.ConnectionStatus == "Connected")
+                // The same rule as the access listener applies: the listener is stopped and
+                // disposed in any state before the reference is cleared.
+                if (this._hardwareEventListener != null)
                 {
                     AccessControlContext.log.Error($"Stop hardware event listener [{this._hardwareEventListener.ListenerName}]");
                     this._hardwareEventListener?.StopListening();
