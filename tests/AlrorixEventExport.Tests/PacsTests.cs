@@ -86,6 +86,22 @@ namespace AlrorixEventExport.Tests
         }
 
         [Fact]
+        public void CCureClientSendingAllAccessEventsRaisesDeniedSwipesToo()
+        {
+            var received = new ConcurrentQueue<AlrorixAccessEvent>();
+            using (IPacsClient client = Connect(PacsType.CCure9000, "EmployeeId", null))
+            {
+                client.Configuration.SendAllAccessEvents = true;
+                client.AccessEventReceived += (sender, e) => e.Locations.ForEach(received.Enqueue);
+                client.StartAccessEventListener();
+                Inject("{\"EventClass\":\"AccessEvent\",\"AccessGranted\":false," + Person + "}");
+
+                Assert.True(ProgramFixture.WaitFor(() => received.Count > 0));
+                Assert.Equal("E-1001", Assert.Single(received).CardholderId);
+            }
+        }
+
+        [Fact]
         public void CCureAccessListenerStoppedBeforeItConnectedRaisesEachSwipeOnceAfterARestart()
         {
             var received = new ConcurrentQueue<AlrorixAccessEvent>();
