@@ -119,6 +119,25 @@ namespace AlrorixEventExport.Tests
             }
         }
 
+        [Fact]
+        public void CCureSwipeIsStillRaisedWhenTheCardholderLookupCannotReachTheServer()
+        {
+            var received = new ConcurrentQueue<AlrorixAccessEvent>();
+            using (IPacsClient client = Connect(PacsType.CCure9000, "EmployeeId", null))
+            {
+                // Events still come from the events server; the API server, asked for the
+                // holder of an unknown personnel GUID, is gone.
+                client.Configuration.PacsConfig.EventsServer = ProgramFixture.ClientServer;
+                client.Configuration.PacsConfig.Server = "http://localhost:18099/";
+                client.AccessEventReceived += (sender, e) => e.Locations.ForEach(received.Enqueue);
+                client.StartAccessEventListener();
+                Inject("{\"EventClass\":\"AccessEvent\",\"AccessGranted\":true,\"PersonnelGuid\":\"7d1f0c2a-0000-4000-8000-000000000009\",\"DoorGuid\":\"7d1f0c2a-0000-4000-8000-0000000000d1\"}");
+
+                Assert.True(ProgramFixture.WaitFor(() => received.Count > 0));
+                Assert.Equal("7d1f0c2a-0000-4000-8000-000000000009", Assert.Single(received).CardholderId);
+            }
+        }
+
         [Theory]
         [InlineData(PacsType.CCure9000, "*Forced*,Door open*")]
         [InlineData(PacsType.OpenAccess, "door forced*,*OPEN TOO LONG")]

@@ -628,8 +628,9 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                         // Handle the connection or HTTP error
                         AccessControlContext.log.Error("FlurlHttpException caught getting cardholder id information from cardholder", httpException);
                         // A 500 response triggers a full reconnect. This worker blocks for at
-                        // least the 30 second pause inside Reconnect.
-                        if (httpException.Call.Response.StatusCode == 500)
+                        // least the 30 second pause inside Reconnect. A connection error has no
+                        // response, so no status code.
+                        if (httpException.StatusCode == 500)
                         {
                             AccessControlContext.log.Error("Internal Server Error caught getting cardholder id information from cardholder");
                             Reconnect().Wait();
