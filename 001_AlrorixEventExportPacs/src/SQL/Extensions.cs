@@ -60,7 +60,7 @@ namespace Alrorix.EventExport.Service
                 }
                 catch (Exception e)
                 {
-                    log.Error("Exception caught checking if record exists");
+                    log.Error("Exception caught checking if record exists", e);
                 }
             }
             if (result > 0)
