@@ -42,6 +42,16 @@ namespace AlrorixEventExport.Tests
         }
 
         [Fact]
+        public void ApiAccessEventsFromADateMarksOnlyTheRowsItReturnsAsSent()
+        {
+            SqliteClient.Insert(new AlrorixAccessEvent { EventId = "early", ArrivalTime = DateTime.UtcNow.AddHours(-2), CardholderId = "E-7", ReceivedTime = DateTime.UtcNow });
+            SqliteClient.Insert(new AlrorixAccessEvent { EventId = "late", ArrivalTime = DateTime.UtcNow, CardholderId = "E-7", ReceivedTime = DateTime.UtcNow });
+
+            Assert.DoesNotContain("early", Get("accessevents?startDate=" + DateTime.UtcNow.AddHours(-1).ToString("s"), "api:secret"));
+            Assert.Contains("early", Get("accessevents", "api:secret"));
+        }
+
+        [Fact]
         public void DoorAlarmIsStoredAsHardwareEventAndShownInStatus()
         {
             Inject("{\"EventClass\":\"StatusChangeEvent\",\"DeviceUId\":\"7d1f0c2a-0000-4000-8000-0000000000d1\",\"DeviceId\":\"1\",\"EventText\":\"Door Forced Open\"}");

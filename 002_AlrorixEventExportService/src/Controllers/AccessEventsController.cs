@@ -11,6 +11,7 @@ using System.Linq;
 using Alrorix.EventExport.Pacs.SQL;
 using System.Net;
 using Swashbuckle.Swagger.Annotations;
+using Newtonsoft.Json;
 
 namespace Alrorix.EventExport.Service.Controllers
 {
@@ -66,12 +67,12 @@ namespace Alrorix.EventExport.Service.Controllers
             AlrorixAccessEventList locations = new AlrorixAccessEventList();
             locations.Locations.AddRange(accessEvents.OrderBy(e => e.ID));
 
-            // Rows are marked up to the highest returned ID, so with IDs 5..9 returned, any unsent
-            // row with ID below 5 is also stamped; rows already sent keep their first sentTime.
-            long maxId = accessEvents.Max(e => e.ID);
+            // Only the returned rows are marked, their IDs passed as one JSON array; rows already
+            // sent keep their first sentTime.
+            string ids = JsonConvert.SerializeObject(accessEvents.Select(e => e.ID));
             // Marking happens before the response is written, so a failure while sending still
             // leaves these rows stamped.
-            SqliteClient.Execute("Update AccessEvent set sentTime = @SentTime where sentTime is null and ID <= @MaxId", new { SentTime = DateTime.UtcNow, MaxId = maxId });
+            SqliteClient.Execute("Update AccessEvent set sentTime = @SentTime where sentTime is null and ID in (select value from json_each(@Ids))", new { SentTime = DateTime.UtcNow, Ids = ids });
 
             return Ok(locations);
          }
