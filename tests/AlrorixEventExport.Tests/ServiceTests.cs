@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using Alrorix.EventExport.ConfigEditor;
 using Alrorix.EventExport.Pacs;
@@ -35,9 +36,13 @@ namespace AlrorixEventExport.Tests
         [Fact]
         public void GrantedSwipeIsServedOnceByApiAccessEventsWithTheCardholderId()
         {
-            Inject("{\"EventClass\":\"AccessEvent\",\"AccessGranted\":true," + PacsTests.Person + "}");
+            string swipe = "{\"EventClass\":\"AccessEvent\",\"AccessGranted\":true,\"UtcTime\":\"" + DateTime.UtcNow.ToString("o") + "\"," + PacsTests.Person + "}";
+            Inject(swipe);
 
             Assert.True(ProgramFixture.WaitFor(() => Get("accessevents", "api:secret").Contains("E-1001")));
+            // The same swipe delivered again is not stored again.
+            Inject(swipe);
+            Thread.Sleep(2000);
             Assert.Equal("404", Get("accessevents", "api:secret"));
         }
 

@@ -184,9 +184,11 @@ namespace Alrorix.EventExport.Service.Workers
                 {
                     foreach (var accessEvent in accessEventArgs.Locations)
                     {
+                        // An event already stored, for example by the backfill, is not stored again.
+                        List<AlrorixAccessEvent> dbAccessEvents = null;
                         if (Service.PacsClient.GetType() == typeof(Pacs.Ccure9000.CCureClient))
                         {
-                            List<AlrorixAccessEvent> dbAccessEvents = SqliteClient.Get<AlrorixAccessEvent>("Select * from AccessEvent where cardholderid = @cardholderId and arrivaltime = @eventTime", new
+                            dbAccessEvents = SqliteClient.Get<AlrorixAccessEvent>("Select * from AccessEvent where cardholderid = @cardholderId and arrivaltime = @eventTime", new
                             {
                                 cardholderId = accessEvent.CardholderId,
                                 eventTime = accessEvent.ArrivalTime
@@ -194,10 +196,15 @@ namespace Alrorix.EventExport.Service.Workers
                         }
                         else if (Service.PacsClient.GetType() == typeof(Pacs.LenelOpenAccess.OpenAccessClient))
                         {
-                            List<AlrorixAccessEvent> dbAccessEvents = SqliteClient.Get<AlrorixAccessEvent>("Select * from AccessEvent where eventid = @eventId", new
+                            dbAccessEvents = SqliteClient.Get<AlrorixAccessEvent>("Select * from AccessEvent where eventid = @eventId", new
                             {
-                                eventId = accessEvent.ID
+                                eventId = accessEvent.EventId
                             });
+                        }
+                        if (dbAccessEvents != null && dbAccessEvents.Any())
+                        {
+                            log.Debug("Event already exists");
+                            continue;
                         }
 
                         log.Debug(string.Format("Adding event id [{0}]", accessEvent.ID));
