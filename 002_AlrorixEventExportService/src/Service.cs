@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Formatting;
 using System.Net.Security;
 using System.Reflection;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
@@ -51,6 +52,7 @@ namespace Alrorix.EventExport.Service
         private Workers.PacsHardwareEventWorker _pacsHardwareEventWorker;
         private Workers.CacheWorker _cacheWorker;
         static System.Timers.Timer _statusTimer;
+        private int _initializingPacsClient;
 
         public static string DbPath { get; set; }
 
@@ -235,6 +237,14 @@ namespace Alrorix.EventExport.Service
         {
             log.Debug("Initialize Pacs Client");
 
+            // One loop at a time: a status check while the start-up loop is still retrying leaves
+            // it to that loop.
+            if (Interlocked.Exchange(ref _initializingPacsClient, 1) == 1)
+            {
+                log.Info("Pacs Client initialization is already running");
+                return;
+            }
+
             // This loops until a client exists with both the API and the access listener online.
             // Each pass first tears down the previous client and its workers, then builds a new
             // one.
@@ -321,6 +331,7 @@ namespace Alrorix.EventExport.Service
                 // This wait does not block a thread between attempts.
                 await Task.Delay(TimeSpan.FromMinutes(2));
             }
+            _initializingPacsClient = 0;
         }
 
         private void InitWebService()
