@@ -32,17 +32,25 @@ namespace Alrorix.EventExport.Service.Authentication
 
          bool authorized = false;
 
-         if (actionContext.Request.Headers.Authorization != null)
+         // Only a Basic header with a parameter is read. Another scheme, bad Base64 or a value
+         // without a colon is refused like wrong credentials.
+         if (string.Equals(actionContext.Request.Headers.Authorization?.Scheme, "Basic", StringComparison.OrdinalIgnoreCase) && actionContext.Request.Headers.Authorization.Parameter != null)
          {
             string authenticationString = actionContext.Request.Headers.Authorization.Parameter;
 
             // Decode the Base64 encoded username:password value
-            string decodedAuthenticationString =
-                Encoding.UTF8.GetString(Convert.FromBase64String(authenticationString));
-            // Splitting at the first colon only keeps colons inside the password; a value without
-            // a colon makes the index of 1 throw.
+            string decodedAuthenticationString = string.Empty;
+            try
+            {
+               decodedAuthenticationString = Encoding.UTF8.GetString(Convert.FromBase64String(authenticationString));
+            }
+            catch (FormatException)
+            {
+               // Left empty, so the check below fails.
+            }
+            // Splitting at the first colon only keeps colons inside the password.
             string[] usernamePasswordArray = decodedAuthenticationString.Split(new[] { ':' }, 2);
-            if (IsAuthorizedUser(usernamePasswordArray[0], usernamePasswordArray[1]))
+            if (usernamePasswordArray.Length == 2 && IsAuthorizedUser(usernamePasswordArray[0], usernamePasswordArray[1]))
             {
                Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity(usernamePasswordArray[0]), null);
                authorized = true;
