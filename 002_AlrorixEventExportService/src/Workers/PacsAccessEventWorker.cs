@@ -217,7 +217,7 @@ namespace Alrorix.EventExport.Service.Workers
 
                         long rows = 0;
                         int retry = 0;
-                        while (rows == 0 && retry++ < 3)
+                        while (rows == 0 && retry < 3)
                         {
                             try
                             {
