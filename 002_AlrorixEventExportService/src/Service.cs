@@ -199,9 +199,9 @@ namespace Alrorix.EventExport.Service
                         try
                         {
                             // "app.config" replaces the executable's .config file, and the
-                            // replaced file is kept as app.config.bak. The relative names resolve
-                            // against the current working directory.
-                            File.Replace("app.config", "Alrorix.PacsEventExport.Service.exe.config", "app.config.bak");
+                            // replaced file is kept as app.config.bak, all in the executable's
+                            // folder.
+                            File.Replace(Path.Combine(DbPath, "app.config"), Path.Combine(DbPath, "Alrorix.PacsEventExport.Service.exe.config"), Path.Combine(DbPath, "app.config.bak"));
                         }
                         catch (Exception e)
                         {
