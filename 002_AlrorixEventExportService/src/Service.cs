@@ -289,7 +289,7 @@ namespace Alrorix.EventExport.Service
                     {
                         _pacsAccessEventWorker = new Workers.PacsAccessEventWorker();
                     }
-                    _pacsAccessEventWorker.StartWoker();
+                    _pacsAccessEventWorker.StartWorker();
 
                     //Start hardware events if enabled
                     if (ConfigManager.Configuration.EnableHardwareEvents)
@@ -298,14 +298,14 @@ namespace Alrorix.EventExport.Service
                         {
                             _pacsHardwareEventWorker = new Workers.PacsHardwareEventWorker();
                         }
-                        _pacsHardwareEventWorker.StartWoker();
+                        _pacsHardwareEventWorker.StartWorker();
                     }
 
                     if (_cacheWorker == null)
                     {
                         _cacheWorker = new Workers.CacheWorker();
                     }
-                    _cacheWorker.StartWoker();
+                    _cacheWorker.StartWorker();
 
                     // A successful pass leaves the loop without re-testing the loop condition.
                     break;

@@ -103,7 +103,7 @@ namespace AlrorixEventExport.Tests
             var worker = new CacheWorker();
             try
             {
-                worker.StartWoker();
+                worker.StartWorker();
                 Assert.True(ProgramFixture.WaitFor(() => SqliteClient.Get<AlrorixCardholder>("Select * from Cardholder").Any(c => c.AlrorixCardholderId == "E-2002" && c.InternalCardholderId == "2")));
             }
             finally

@@ -18,7 +18,7 @@ namespace Alrorix.EventExport.Service.Workers
 
         bool _cancelled;
 
-        public void StartWoker()
+        public void StartWorker()
         {
             log.Info("Starting cache worker");
             _cancelled = false;

@@ -20,11 +20,11 @@ namespace Alrorix.EventExport.Service.Workers
 
         bool _cancelled;
 
-        public async void StartWoker()
+        public async void StartWorker()
         {
             log.Info("Starting worker");
 
-            // StartWoker has no await, so subscription and backfill finish before it returns. Only
+            // StartWorker has no await, so subscription and backfill finish before it returns. Only
             // the cleanup loop moves to another thread.
             InitPacsClient();
 

@@ -19,7 +19,7 @@ namespace Alrorix.EventExport.Service.Workers
 
         bool _cancelled;
 
-        public void StartWoker()
+        public void StartWorker()
         {
             log.Info("Starting hardware event worker");
             _cancelled = false;
