@@ -4,7 +4,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 
-namespace Alrorix.EventExport.Service
+namespace Alrorix.EventExport.Pacs.SQL
 {
     public static class Extensions
     {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using Alrorix.EventExport.Pacs.Config;
 using Alrorix.EventExport.Pacs.Models;
-using Alrorix.EventExport.Service;
 using Dapper;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
