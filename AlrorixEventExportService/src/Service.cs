@@ -87,7 +87,7 @@ namespace Alrorix.EventExport.Service
             {
                 // InitializeService is not awaited inside this task, so the task ends at its first
                 // await. Later failures are logged by InitializeService's own catch.
-                var task1 = Task.Factory.StartNew(() =>
+                Task.Factory.StartNew(() =>
                 {
                     try
                     {
@@ -446,8 +446,6 @@ namespace Alrorix.EventExport.Service
                 c.BasicAuth("basic").Description("Basic HTTP Authentication");
                 c.DocumentFilter<Authentication.BasicAuthDocumentFilter>();
             }).EnableSwaggerUi();
-
-            HttpListener listener = (HttpListener)appBuilder.Properties[typeof(HttpListener).FullName];
 
             config.EnsureInitialized();
 

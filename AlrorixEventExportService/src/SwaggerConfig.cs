@@ -16,8 +16,6 @@ namespace Alrorix.EventExport.Service
         /// </summary>
         public static void Register()
         {
-            var thisAssembly = typeof(SwaggerConfig).Assembly;
-
             GlobalConfiguration.Configuration.EnableSwagger(c =>
             {
                 c.SingleApiVersion("v1", "Alrorix");

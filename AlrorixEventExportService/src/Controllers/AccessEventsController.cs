@@ -40,19 +40,19 @@ namespace Alrorix.EventExport.Service.Controllers
             {
                log.Debug(string.Format("Get events after id [{0}]", startId));
                // The ID filter is inclusive, so the event with startId itself is returned again.
-               accessEvents = SqliteClient.Get<AlrorixAccessEvent>("Select * from AccessEvent where ID >= @ID", new { ID = startId }).ToList();
+               accessEvents = SqliteClient.Get<AlrorixAccessEvent>("Select * from AccessEvent where ID >= @ID", new { ID = startId });
             }
             else if (startDate.HasValue)
             {
                log.Debug(string.Format("Get events after date [{0}]", startDate));
-               accessEvents = SqliteClient.Get<AlrorixAccessEvent>("Select * from AccessEvent where arrivalTime >= @afterDate", new { afterDate = startDate }).ToList();
+               accessEvents = SqliteClient.Get<AlrorixAccessEvent>("Select * from AccessEvent where arrivalTime >= @afterDate", new { afterDate = startDate });
             }
             else
             {
                log.Debug("Get events that haven't been sent");
                // With neither filter given, only events never delivered are returned; startId wins
                // when both are supplied.
-               accessEvents = SqliteClient.Get<AlrorixAccessEvent>("Select * from AccessEvent where sentTime is null", null).ToList();
+               accessEvents = SqliteClient.Get<AlrorixAccessEvent>("Select * from AccessEvent where sentTime is null", null);
             }
 
             // An empty result answers 404 rather than an empty list, and nothing is marked as

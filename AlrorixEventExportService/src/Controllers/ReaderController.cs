@@ -35,13 +35,13 @@ namespace Alrorix.EventExport.Service.Controllers
                log.Debug("Get all readers");
                // includeAll returns every reader but still stamps unsent ones up to the highest
                // returned ID.
-               readers = SqliteClient.Get<AlrorixReader>("Select * from Reader", null).ToList();
+               readers = SqliteClient.Get<AlrorixReader>("Select * from Reader", null);
             }
             else
             {
                log.Debug("Get readers that haven't been sent");
 
-               readers = SqliteClient.Get<AlrorixReader>("Select * from Reader where SentTime is null", null).ToList();
+               readers = SqliteClient.Get<AlrorixReader>("Select * from Reader where SentTime is null", null);
             }
 
             if (readers == null || !readers.Any())

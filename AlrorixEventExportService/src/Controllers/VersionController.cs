@@ -27,10 +27,7 @@ namespace Alrorix.EventExport.Service.Controllers
          {
             // The version comes from the assembly containing this controller, not from the host
             // executable.
-            Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
-            System.Version verNum = asm.GetName().Version;
-
-            return Ok(verNum);
+            return Ok(Assembly.GetExecutingAssembly().GetName().Version);
          }
          catch (Exception ex)
          {

@@ -117,12 +117,10 @@ namespace Alrorix.EventExport.Service.Workers
 
             try
             {
-                List<AlrorixAccessEvent> results = null;
-
                 // This finds the latest stored arrival time per panel and device. An empty table
                 // gives an empty list.
                 List<AlrorixMaxEventTime> eventTimes = SqliteClient.Get<AlrorixMaxEventTime>("Select panelId, deviceUid, MAX(arrivalTime) as maxEventTime from accessEvent group by panelId, deviceUid", null);
-                results = Service.PacsClient.GetAccessEvents(eventTimes);
+                List<AlrorixAccessEvent> results = Service.PacsClient.GetAccessEvents(eventTimes);
 
                 if (results == null || !results.Any())
                 {
