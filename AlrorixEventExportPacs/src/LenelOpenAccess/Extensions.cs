@@ -49,7 +49,7 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
         {
 			// DeviceUid is built from controller_id and device_id, while DeviceId and PanelId come
 			// from the DeviceId and PanelId properties.
-			var AccessEvent = new AlrorixAccessEvent()
+			return new AlrorixAccessEvent()
 			{
 				ArrivalTime = lnlEvent.UtcTime,
 				EventId = lnlEvent.serial_number.ToString(),
@@ -60,8 +60,6 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
 				ReceivedTime = DateTime.UtcNow,
 				CardholderId = cardholderId
 			};
-
-            return AccessEvent;
 		}
 
 		/// <summary>
@@ -70,7 +68,7 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
 		/// </summary>
 		public static AlrorixAccessEvent GetAccessEvent(this Lnl_LoggedEvent lnlEvent, string cardholderId)
 		{
-			var AccessEvent = new AlrorixAccessEvent()
+			return new AlrorixAccessEvent()
 			{
 				ArrivalTime = lnlEvent.UtcTime,
 				EventId = lnlEvent.SerialNumber.ToString(),
@@ -81,8 +79,6 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
 				ReceivedTime = DateTime.UtcNow,
 				CardholderId = cardholderId
 			};
-
-			return AccessEvent;
 		}
 
 		public static AlrorixHardwareEvent GetHardwareEvent(this OaHardwareEvent lnlEvent, string eventTypeText = "")

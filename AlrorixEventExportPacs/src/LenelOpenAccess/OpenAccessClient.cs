@@ -265,11 +265,10 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
                         AccessControlContext.log.Debug($"Processing badge id [{badge.ID}] record number [{badgeCount}] of [{totalBadges}]");
                         try
                         {
-                            var cardholderId = string.Empty;
                             // For badge-based fields the configured name carries a "Badge" prefix,
                             // which is removed (case-insensitively) to get the user-defined
                             // property name. For example, "BadgeEmpNo" becomes "EmpNo".
-                            cardholderId = badge.GetUserDefinedProperty<object>(Regex.Replace(this.Configuration.CardholderIdField, "badge", "", RegexOptions.IgnoreCase)) as string;
+                            var cardholderId = badge.GetUserDefinedProperty<object>(Regex.Replace(this.Configuration.CardholderIdField, "badge", "", RegexOptions.IgnoreCase)) as string;
                             if (string.IsNullOrEmpty(cardholderId))
                             {
                                 AccessControlContext.log.Debug($"No value defined for [{this.Configuration.CardholderIdField}] for badge id [{badge.ID}]");
@@ -304,9 +303,7 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
                         {
                             if (dbCardholder != null)
                             {
-                                var cardholderId = string.Empty;
-
-                                cardholderId = dbCardholder.GetUserDefinedProperty<object>(this.Configuration.CardholderIdField) as string;
+                                var cardholderId = dbCardholder.GetUserDefinedProperty<object>(this.Configuration.CardholderIdField) as string;
                                 if (string.IsNullOrEmpty(cardholderId))
                                 {
                                     AccessControlContext.log.Debug($"No value defined for [{this.Configuration.CardholderIdField}] for cardholder [{dbCardholder.InternalId}]");
@@ -555,8 +552,7 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
                     // no lookup and no cache.
                     if(string.Equals(this.Configuration.CardholderIdField, "Badge.Id", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        var badgeId = accessEvent.badge_id;
-                        lenelCardholderId = badgeId.ToString();
+                        lenelCardholderId = accessEvent.badge_id.ToString();
                     }
                     else if (!this.Configuration.CacheCardholders)
                     {
@@ -674,9 +670,8 @@ namespace Alrorix.EventExport.Pacs.LenelOpenAccess
                 // yields " *Alarm" with a leading space, which then matches only as an exact
                 // description.
                 this.HardwareEventFilter = string.IsNullOrEmpty(this.Configuration.HardwareEventFilter) ? new List<string>() : this.Configuration.HardwareEventFilter.Split(',').ToList();
-                var hardwareEventFilter = HARDWARE_EVENT_FILTER;
 
-                this._hardwareEventListener = new OaEventQuery<OaHardwareEvent>(this, hardwareEventFilter, true, true );
+                this._hardwareEventListener = new OaEventQuery<OaHardwareEvent>(this, HARDWARE_EVENT_FILTER, true, true );
                 this._hardwareEventListener.ListenerName = $"HardwareEvents:{this._hardwareEventListener.ListenerName}";
                 if (!String.IsNullOrEmpty(this.Configuration.HardwareEventSubscriptionId))
                 {
