@@ -106,14 +106,12 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                 bool hasMoreRecords = true;
                 int totalProcessed = 0;
 
-                AccessControlContext.log.Info($"Starting paged retrieval of personnel records with page size {100}");
+                AccessControlContext.log.Info("Starting paged retrieval of personnel records with page size 100");
 
                 while (hasMoreRecords)
                 {
                     // Set paging parameters
                     ccureQO.PageNumber = currentPage;
-                    // The page size must match the 100 in the end-of-results check below.
-                    // Otherwise a full page would be taken for the last one.
                     ccureQO.PageSize = 100;
 
                     AccessControlContext.log.Debug($"Requesting page {currentPage} of personnel records");
@@ -171,7 +169,7 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                     }
 
                     // Check if we've reached the last page
-                    if (recordsInPage < 100)
+                    if (recordsInPage < ccureQO.PageSize)
                     {
                         hasMoreRecords = false;
                         AccessControlContext.log.Debug($"Reached end of results with {recordsInPage} records on final page");
@@ -381,7 +379,7 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
             {
                 StopAccessEventListener();
                 StopHardwareEventListener();
-                IsApiOnline = false; ;
+                IsApiOnline = false;
             }
             catch (Exception ex)
             {
@@ -407,7 +405,7 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                     _accessEventListener.HardwareEventReceived += _accessEventListener_HardwareEventReceived;
                     _accessEventListener.OnConnectionEstablished += _accessEventListener_OnConnectionEstablished;
                     _accessEventListener.ConnectionLost += _accessEventListener_ConnectionLost;
-                    _accessEventListener.OnErrorReceived += _accessEventListener_OnErrorReceived; ;
+                    _accessEventListener.OnErrorReceived += _accessEventListener_OnErrorReceived;
                 }
                 else
                 {
@@ -669,9 +667,9 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
 
                 try
                 {
-                    AlrorixAccessEvent ebae = accessEvent.GetAlrorixAccessEvent(chid);
+                    AlrorixAccessEvent alrorixAccessEvent = accessEvent.GetAlrorixAccessEvent(chid);
                     // Events that cannot be tied to a device are dropped.
-                    if (ebae.DeviceUid == null)
+                    if (alrorixAccessEvent.DeviceUid == null)
                     {
                         AccessControlContext.log.Warn("Device UID not defined.  Stop processing");
                         return;
@@ -681,7 +679,7 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                     {
                         Locations = new List<AlrorixAccessEvent>
                         {
-                            ebae
+                            alrorixAccessEvent
                         }
                     });
                 }
@@ -811,37 +809,37 @@ namespace Alrorix.EventExport.Pacs.Ccure9000
                     // with, and anything else must match exactly. Matching is case-sensitive.
                     // Every asterisk is removed, including inner ones. For example, "*Forced*"
                     // matches "Door Forced Open". The first match wins.
-                    foreach (string hef in HardwareEventFilter)
+                    foreach (string filter in HardwareEventFilter)
                     {
-                        if (hef.StartsWith("*") && hef.EndsWith("*"))
+                        if (filter.StartsWith("*") && filter.EndsWith("*"))
                         {
                             // A null EventText throws here. The catch below then drops the event.
-                            if (hardwareEvent.EventText.Contains(hef.Replace("*", string.Empty)))
+                            if (hardwareEvent.EventText.Contains(filter.Replace("*", string.Empty)))
                             {
                                 match = true;
                                 break;
                             }
                             continue;
                         }
-                        if (hef.StartsWith("*"))
+                        if (filter.StartsWith("*"))
                         {
-                            if (hardwareEvent.EventText.EndsWith(hef.Replace("*", string.Empty)))
+                            if (hardwareEvent.EventText.EndsWith(filter.Replace("*", string.Empty)))
                             {
                                 match = true;
                                 break;
                             }
                             continue;
                         }
-                        if (hef.EndsWith("*"))
+                        if (filter.EndsWith("*"))
                         {
-                            if (hardwareEvent.EventText.StartsWith(hef.Replace("*", string.Empty)))
+                            if (hardwareEvent.EventText.StartsWith(filter.Replace("*", string.Empty)))
                             {
                                 match = true;
                                 break;
                             }
                             continue;
                         }
-                        if (hardwareEvent.EventText == hef)
+                        if (hardwareEvent.EventText == filter)
                         {
                             match = true;
                             break;
