@@ -3,7 +3,7 @@ using Alrorix.EventExport.Pacs.EventListeners;
 namespace Alrorix.EventExport.Pacs.EventListeners
 {
     /// <summary>
-    /// Handles handling of the access event listener className
+    /// Handles access event listener event raising
     /// </summary>
     /// <param name="sender"></param>
     /// <param name="accessEventArgs"></param>
