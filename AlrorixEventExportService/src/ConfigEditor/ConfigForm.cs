@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Windows.Forms;
 using Alrorix.EventExport.Pacs.Config;
 using DetriosLib;
@@ -15,7 +16,7 @@ namespace Alrorix.EventExport.ConfigEditor
       private readonly TableLayoutPanel _layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoScroll = true };
       private readonly TextBox _webServiceUsername = new TextBox();
       private readonly TextBox _webServicePassword = new TextBox { UseSystemPasswordChar = true };
-      private readonly NumericUpDown _webServicePort = new NumericUpDown { Minimum = 1, Maximum = 65535 };
+      private readonly NumericUpDown _webServicePort = new NumericUpDown { Minimum = 1, Maximum = IPEndPoint.MaxPort };
       private readonly ComboBox _pacsType = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, DataSource = Enum.GetValues(typeof(PacsType)) };
       private readonly TextBox _server = new TextBox();
       private readonly TextBox _eventsServer = new TextBox();
