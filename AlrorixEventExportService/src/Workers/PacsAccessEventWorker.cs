@@ -26,7 +26,7 @@ namespace Alrorix.EventExport.Service.Workers
 
             // StartWorker has no await, so subscription and backfill finish before it returns. Only
             // the cleanup loop moves to another thread.
-            InitPacsClient();
+            InitAccessEventListener();
 
             Task.Run(() => {
 
@@ -61,7 +61,7 @@ namespace Alrorix.EventExport.Service.Workers
             }
         }
 
-        private void InitPacsClient()
+        private void InitAccessEventListener()
         {
             log.Debug("Initialize Access Event Listener");
 

@@ -24,7 +24,7 @@ namespace Alrorix.EventExport.Service.Workers
             log.Info("Starting hardware event worker");
             _cancelled = false;
 
-            InitPacsClient();
+            InitHardwareEventListener();
 
             Task.Run(() => DoWork());
         }
@@ -52,7 +52,7 @@ namespace Alrorix.EventExport.Service.Workers
             }
         }
 
-        private void InitPacsClient()
+        private void InitHardwareEventListener()
         {
             log.Debug("Initialize Hardware Event Listener");
 
